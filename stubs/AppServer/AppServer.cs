@@ -6,7 +6,6 @@ using System.Data;
 using System.IO;
 using System.Linq;
 using System.ServiceModel;
-using System.Text;
 using KNmPreccBD.ServiceReference;
 using Mono.Data.Sqlite;
 
@@ -156,7 +155,7 @@ namespace AppServer
         public object AS_DataRequest(string ProviderName, object[] Data)
         {
             Sesion();
-            string sql = Convert.ToString(Data[0]);
+            string sql = (string)Data[0];
             if (sql == "")
             {
                 Proveedor(ProviderName, new DataTable()).Dispose();
@@ -217,7 +216,7 @@ namespace AppServer
         {
             Sesion();
             pDataOUT = new object[0];
-            string sql = Convert.ToString(pDataIN[0]);
+            string sql = (string)pDataIN[0];
             if (sql == "")
             {
                 return 0;
