@@ -97,17 +97,28 @@ namespace AppServer
         }
 
         /// <summary>
-        /// A provider is a table of the database; its schema carries the primary key.
+        /// A provider is a table of the database.
         /// </summary>
-        private static SqliteDataAdapter Proveedor(string nombre, DataTable esquema)
+        private static string Tabla(string nombre)
         {
             if (Consulta("SELECT name FROM sqlite_master WHERE type = 'table' AND name = @p0", new object[] { nombre }).Rows.Count == 0)
             {
                 throw new FaultException("Proveedor desconocido: " + nombre);
             }
-            SqliteDataAdapter adaptador = new SqliteDataAdapter("SELECT * FROM " + nombre, db);
-            adaptador.FillSchema(esquema, SchemaType.Source);
-            return adaptador;
+            return nombre;
+        }
+
+        /// <summary>
+        /// The provider's columns and primary key, with no rows.
+        /// </summary>
+        private static DataTable Esquema(string nombre)
+        {
+            DataTable esquema = new DataTable("Datos");
+            using (SqliteDataAdapter adaptador = new SqliteDataAdapter("SELECT * FROM " + Tabla(nombre), db))
+            {
+                adaptador.FillSchema(esquema, SchemaType.Source);
+            }
+            return esquema;
         }
 
         private void Sesion()
@@ -121,8 +132,8 @@ namespace AppServer
         public object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData)
         {
             Sesion();
-            DataTable cambios = new DataTable("Datos");
-            using (SqliteDataAdapter adaptador = Proveedor(ProviderName, cambios))
+            DataTable cambios = Esquema(ProviderName);
+            using (SqliteDataAdapter adaptador = new SqliteDataAdapter("SELECT * FROM " + ProviderName, db))
             using (new SqliteCommandBuilder(adaptador))
             {
                 cambios.ReadXml(new MemoryStream((byte[])Delta));
@@ -144,8 +155,7 @@ namespace AppServer
             string sql = CommandText;
             if (sql == "")
             {
-                Proveedor(ProviderName, new DataTable()).Dispose();
-                sql = "SELECT * FROM " + ProviderName;
+                sql = "SELECT * FROM " + Tabla(ProviderName);
             }
             DataTable tabla = Consulta(sql, Valores(Params), Count);
             RecsOut = tabla.Rows.Count;
@@ -158,8 +168,7 @@ namespace AppServer
             string sql = (string)Data[0];
             if (sql == "")
             {
-                Proveedor(ProviderName, new DataTable()).Dispose();
-                sql = "SELECT COUNT(*) FROM " + ProviderName;
+                sql = "SELECT COUNT(*) FROM " + Tabla(ProviderName);
             }
             return Comando(sql).ExecuteScalar();
         }
@@ -174,19 +183,15 @@ namespace AppServer
         public object AS_GetParams(string ProviderName, ref object OwnerData)
         {
             Sesion();
-            DataTable esquema = new DataTable();
-            Proveedor(ProviderName, esquema).Dispose();
-            return string.Join(",", esquema.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
+            return string.Join(",", Esquema(ProviderName).Columns.Cast<DataColumn>().Select(c => c.ColumnName));
         }
 
         public object AS_RowRequest(string ProviderName, object Row, int RequestType, ref object OwnerData)
         {
             Sesion();
-            DataTable esquema = new DataTable();
-            Proveedor(ProviderName, esquema).Dispose();
+            DataColumn[] clave = Esquema(ProviderName).PrimaryKey;
             DataTable pedida = new DataTable();
             pedida.ReadXml(new MemoryStream((byte[])Row));
-            DataColumn[] clave = esquema.PrimaryKey;
             string filtro = string.Join(" AND ", clave.Select((c, i) => c.ColumnName + " = @p" + i));
             return Paquete(Consulta("SELECT * FROM " + ProviderName + " WHERE " + filtro, clave.Select(c => pedida.Rows[0][c.ColumnName])));
         }
