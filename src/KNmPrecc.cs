@@ -57,12 +57,16 @@ namespace KNmPreccBD
 
         /// <summary>
         /// Must be called before any other member, because every call goes through com, which stays
-        /// null until here. Calling it again replaces the channel without closing the old one.
+        /// null until here. Calling it again aborts the old channel and replaces it.
         /// </summary>
         public void Set_Appserver(string valueA, string valueB)
         {
             g_valueA = valueA;
             g_valueB = valueB;
+            if (com != null)
+            {
+                ((IClientChannel)com).Abort();
+            }
             com = new ServiceWrapper<ServiceReference.IProgramGatewayService>(valueA, valueB).Channel;
         }
 
@@ -601,8 +605,8 @@ namespace KNmPreccBD
         #region IDisposable Members
 
         /// <summary>
-        /// A faulted WCF channel throws on Close, so it is aborted instead. Only the current
-        /// channel is released; channels replaced by Set_Appserver are not tracked.
+        /// A faulted WCF channel throws on Close, so it is aborted instead. Channels replaced
+        /// by Set_Appserver were already aborted there.
         /// </summary>
         public void Dispose()
         {

@@ -30,11 +30,8 @@ namespace KNmPreccBD.ServiceReference {
         [System.ServiceModel.ServiceKnownType(typeof(object[]))]
         object AS_DataRequest(string ProviderName, object[] Data);
         
-        /// <summary>
-        /// No known type is declared here, so a result holding an object[] cannot be deserialized
-        /// unless the contract is changed.
-        /// </summary>
         [System.ServiceModel.OperationContractAttribute(Action="http://kactus/IKNmPreccWCF/AS_GetProviderNames", ReplyAction="http://kactus/IKNmPreccWCF/AS_GetProviderNamesResponse")]
+        [System.ServiceModel.ServiceKnownType(typeof(object[]))]
         object AS_GetProviderNames();
         
         [System.ServiceModel.OperationContractAttribute(Action="http://kactus/IKNmPreccWCF/AS_GetParams", ReplyAction="http://kactus/IKNmPreccWCF/AS_GetParamsResponse")]
