@@ -13,7 +13,10 @@ namespace KactusDiscovery
         {
             NetTcpBinding binding = new NetTcpBinding(SecurityMode.None);
             EndpointAddress address = new EndpointAddress("net.tcp://" + valueA + ":" + valueB + "/" + typeof(T).Name);
-            Channel = new ChannelFactory<T>(binding, address).CreateChannel();
+            ChannelFactory<T> fabrica = new ChannelFactory<T>(binding, address);
+            Channel = fabrica.CreateChannel();
+            // The factory serves this channel alone, so it goes when the channel is closed or aborted.
+            ((ICommunicationObject)Channel).Closed += (sender, e) => fabrica.Abort();
         }
     }
 }
