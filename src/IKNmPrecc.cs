@@ -16,7 +16,7 @@ namespace KNmPreccBD
         /// Has to be the first call on a new instance. Every other member uses the channel it
         /// creates.
         /// </summary>
-        void Set_Appserver(string valueA, string valueB);
+        void Set_Appserver(string host, string port);
         /// <summary>
         /// Returns the server's status code. The bridge treats 1 as failure when logging in again
         /// after a reconnect.

@@ -32,8 +32,8 @@ namespace KNmPreccBD
         /// Connection values kept from Set_Appserver so a reconnect can rebuild the channel without
         /// help from the caller.
         /// </summary>
-        private string g_valueA = null;
-        private string g_valueB = null;
+        private string g_host = null;
+        private string g_port = null;
 
         public KNmPrecc()
         { }
@@ -41,11 +41,11 @@ namespace KNmPreccBD
         /// <summary>
         /// Reconnects after a dropped session: rebuilds the channel from the stored values and
         /// replays the last login input. It needs Set_Appserver and ProgramLogin to have run once.
-        /// Otherwise g_valueA, g_valueB and g_data_in are still null.
+        /// Otherwise g_host, g_port and g_data_in are still null.
         /// </summary>
         private void InicializaServer()
         {
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_host, g_port);
             // A return of 1 is treated as a failed login and surfaces as a COM error. If
             // ProgramLogin itself hit a communication error or timeout, it returns 0, so no
             // exception is raised here and the retry that follows runs on the new channel.
@@ -59,15 +59,15 @@ namespace KNmPreccBD
         /// Must be called before any other member, because every call goes through com, which stays
         /// null until here. Calling it again aborts the old channel and replaces it.
         /// </summary>
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string host, string port)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_host = host;
+            g_port = port;
             if (com != null)
             {
                 ((IClientChannel)com).Abort();
             }
-            com = new ServiceWrapper<ServiceReference.IProgramGatewayService>(valueA, valueB).Channel;
+            com = new ServiceWrapper<ServiceReference.IProgramGatewayService>(host, port).Channel;
         }
 
         private void OnChannelFaulted(object sender, EventArgs e)
