@@ -341,12 +341,11 @@ namespace KNmPreccBD
             try
             {
                 g_data_in = p_data_in;
-                // The input must be an object[]. Any other type throws InvalidCastException, which
-                // the final catch turns into a COMException.
-                object[] objeto = (object[]) p_data_in;
                 object[] objeto_out;
 
-                int ret = com.ProgramLogin(objeto, out objeto_out, out p_txtError);
+                // The input must be an object[]. Any other type throws InvalidCastException, which
+                // the final catch turns into a COMException.
+                int ret = com.ProgramLogin((object[]) p_data_in, out objeto_out, out p_txtError);
                 p_data_out = objeto_out;
 
                 return ret;
@@ -478,10 +477,9 @@ namespace KNmPreccBD
         {
             try
             {
-                object[] objeto_in = (object[])pArrPrograma;
                 object[] objeto_out;
 
-                com.BuscarPathProgramaArreglo(objeto_in, pStParams, pStTipUsua, pStCodUsua, out objeto_out);
+                com.BuscarPathProgramaArreglo((object[])pArrPrograma, pStParams, pStTipUsua, pStCodUsua, out objeto_out);
                 pDataOUT = objeto_out;
             }
             catch (FaultException ex)
@@ -506,9 +504,7 @@ namespace KNmPreccBD
         {
             try
             {
-                object[] objeto_in = (object[])pDataIN;
-                int ret = com.GenerarRMT(objeto_in);
-                return ret;
+                return com.GenerarRMT((object[])pDataIN);
             }
             catch (FaultException ex)
             {
@@ -532,8 +528,7 @@ namespace KNmPreccBD
         {
             try
             {
-                object[] objeto_in = (object[])pDataIN;
-                com.AsignaEmpresa(objeto_in);
+                com.AsignaEmpresa((object[])pDataIN);
             }
             catch (FaultException ex)
             {
@@ -557,10 +552,9 @@ namespace KNmPreccBD
         {
             try
             {
-                object[] objeto_in = (object[]) pDataIN;
                 object[] objeto_out;
 
-                int ret = com.EjecutarSQL(objeto_in, out objeto_out, out pStError);
+                int ret = com.EjecutarSQL((object[]) pDataIN, out objeto_out, out pStError);
                 pDataOUT = objeto_out;
 
                 return ret;
@@ -571,14 +565,12 @@ namespace KNmPreccBD
             }
             catch (CommunicationException ex)
             {
-                // The input is cast again because the variables inside the try block are out of
-                // scope here. One reconnect and one retry are made; any failure in them is not
-                // translated to a COM error.
+                // One reconnect and one retry are made; any failure in them is not translated to a
+                // COM error.
                 InicializaServer();
-                object[] objeto_in = (object[])pDataIN;
                 object[] objeto_out;
 
-                int ret = com.EjecutarSQL(objeto_in, out objeto_out, out pStError);
+                int ret = com.EjecutarSQL((object[])pDataIN, out objeto_out, out pStError);
                 pDataOUT = objeto_out;
 
                 return ret;
@@ -586,10 +578,9 @@ namespace KNmPreccBD
             catch (TimeoutException ex)
             {
                 InicializaServer();
-                object[] objeto_in = (object[])pDataIN;
                 object[] objeto_out;
 
-                int ret = com.EjecutarSQL(objeto_in, out objeto_out, out pStError);
+                int ret = com.EjecutarSQL((object[])pDataIN, out objeto_out, out pStError);
                 pDataOUT = objeto_out;
 
                 return ret;
